@@ -217,6 +217,10 @@ namespace IntegRedmineProject {
 			return relType;
 		}
 
+		internal LinkStyle GetStyle() {
+			return linkStyle;
+		}
+
 		internal FieldKind GetKind() {
 			return elementType;
 		}

@@ -53,16 +53,7 @@ namespace IntegRedmineProject {
 		/// whose kind is listed. Returns true only when ApplyField reports a change.
 		/// </summary>
 		internal bool ProcessIssue(RedmineIssue issue, ElementAdapter element, LinkStyle style, List<FieldKind> kinds) {
-			List<ConnectionRule> matches = Rules.FindAll(delegate(ConnectionRule rule) {
-				if (rule.GetDirection() == LinkDirection.ToLeft || rule.GetDirection() == LinkDirection.Both) {
-					LinkStyle ruleStyle = rule.GetStyle();
-					if (ruleStyle == LinkStyle.Element || ruleStyle == style) {
-						return kinds.Contains(rule.GetKind());
-					}
-				}
-
-				return false;
-			});
+			List<ConnectionRule> matches = FindRules(LinkDirection.ToLeft, style, kinds);
 			Dictionary<string, string> values = new Dictionary<string, string>();
 			foreach (ConnectionRule rule in matches) {
 				string v = "";
@@ -93,6 +84,49 @@ namespace IntegRedmineProject {
 				}
 			}
 			return b;
+		}
+
+		/// <summary>
+		/// Applies element-to-issue rules as ProcessIssue applies issue-to-element ones: a quoted
+		/// element name is a literal, values for one target are joined in rule order, and each
+		/// target is set once.
+		/// </summary>
+		internal void ProcessElement(ElementAdapter element, RedmineIssue issue, LinkStyle style, List<FieldKind> kinds) {
+			Dictionary<string, string> values = new Dictionary<string, string>();
+			foreach (ConnectionRule rule in FindRules(LinkDirection.ToRight, style, kinds)) {
+				string v = rule.GetFieldName();
+				if (rule.GetFieldQuoting() == QuoteMode.Unquoted) {
+					v = element.GetField(v);
+				}
+				if (v != null) {
+					string k = rule.GetTargetName();
+					if (values.ContainsKey(k)) {
+						values[k] += v;
+					} else {
+						values[k] = v;
+					}
+				}
+			}
+			foreach (KeyValuePair<string, string> item in values) {
+				issue.SetField(item.Key, item.Value);
+			}
+		}
+
+		/// <summary>
+		/// Rules of the given direction or Both, whose style is Element or the given style and
+		/// whose kind is listed.
+		/// </summary>
+		List<ConnectionRule> FindRules(LinkDirection direction, LinkStyle style, List<FieldKind> kinds) {
+			return Rules.FindAll(delegate(ConnectionRule rule) {
+				if (rule.GetDirection() == direction || rule.GetDirection() == LinkDirection.Both) {
+					LinkStyle ruleStyle = rule.GetStyle();
+					if (ruleStyle == LinkStyle.Element || ruleStyle == style) {
+						return kinds.Contains(rule.GetKind());
+					}
+				}
+
+				return false;
+			});
 		}
 
 		/// <summary>
@@ -132,15 +166,32 @@ namespace IntegRedmineProject {
 
 		private sealed partial class DelegateCache {
 			public static readonly DelegateCache Instance = new DelegateCache();
+
+			internal bool IsAttachmentRule(ConnectionRule rule) {
+				return (rule.GetDirection() == LinkDirection.ToRight || rule.GetDirection() == LinkDirection.Both) &&
+					rule.GetKind() == FieldKind.Attachment;
+			}
 		}
 
 		private sealed partial class LinkCriteria {
 			public List<LinkDirection> Directions;
 			public List<LinkStyle> Styles;
+
+			internal bool Matches(ConnectionRule rule) {
+				return Directions.Contains(rule.GetDirection()) && Styles.Contains(rule.GetStyle());
+			}
 		}
 
 		private sealed partial class RuleHolder {
 			public ConnectionRule rule;
+
+			/// <summary>
+			/// The target "Attachments" overwrites a same-named attachment; "Attachments(...)"
+			/// always adds another.
+			/// </summary>
+			internal void Prepare(AttachmentData attachment) {
+				attachment.replaceExisting = rule.GetTargetName() != "Attachments";
+			}
 		}
 	}
 }

@@ -1,0 +1,5 @@
+namespace IntegRedmineProject {
+	enum FieldKind {
+		Element, Name, Attachment, Relation, Parent, Resource
+	}
+}

@@ -1,0 +1,5 @@
+namespace IntegRedmineProject {
+	enum LinkDirection {
+		None, Both, ToLeft, ToRight
+	}
+}

@@ -1,0 +1,5 @@
+namespace IntegRedmineProject {
+	enum LinkStyle {
+		Element, Connector, ConnectorEnd
+	}
+}

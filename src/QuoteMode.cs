@@ -1,0 +1,5 @@
+namespace IntegRedmineProject {
+	enum QuoteMode {
+		Unquoted, Quoted
+	}
+}
