@@ -11,7 +11,7 @@ if ! curl -s -o /dev/null $URL; then
 		{
 			apt-get update
 			echo "redmine redmine/instances/default/database-type select sqlite3" | debconf-set-selections
-			DEBIAN_FRONTEND=noninteractive apt-get install -y redmine redmine-sqlite ruby-webrick
+			DEBIAN_FRONTEND=noninteractive apt-get install -y redmine redmine-sqlite
 			echo 'gem "webrick"' > /usr/share/redmine/Gemfile.local
 			rm -f /var/lib/redmine/Gemfile.lock
 		} >> $LOG 2>&1

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -56,6 +57,18 @@ namespace IntegRedmineProject {
 				child.ApplyField("ParentID", "99");
 			});
 			Assert.Contains(string.Format(Resource1.ERROR_PARENT_NOT_FOUND, 99, 12), output);
+		}
+
+		[Fact]
+		public void ExportRulesJoinLiteralsAndFieldsOfTheirStyle() {
+			IssueSynchronizer synchronizer = new IssueSynchronizer();
+			synchronizer.LoadRules("\"Req \",->,Subject\r\nName,<->,Subject\r\nKeywords,=>,Description\r\nName,<-,Description");
+			RedmineIssue issue = new RedmineIssue();
+			ElementAdapter adapter = Adapter("3");
+			adapter.ApplyField("Keywords", "kw");
+			synchronizer.ProcessElement(adapter, issue, LinkStyle.ConnectorEnd, new List<FieldKind>(new FieldKind[] {FieldKind.Element, FieldKind.Name}));
+			Assert.Equal("Req E3", issue.GetField("Subject"));
+			Assert.Equal("", issue.GetField("Description"));
 		}
 
 		[Fact]
