@@ -21,9 +21,7 @@ namespace IntegRedmineProject {
 
 		internal bool ApplyField(string name, string value) {
 			bool changed = false;
-			// Unlike the readers, this pattern keeps any quotes inside the parentheses as part of
-			// the argument.
-			Match m = Regex.Match(name, "^([a-zA-Z]+)\\((.+)\\)$", RegexOptions.Singleline);
+			Match m = Regex.Match(name, "^([a-zA-Z]+)\\(\"?(.+?)\"?\\)$", RegexOptions.Singleline);
 			string property = null;
 			if (m.Success) {
 				name = m.Groups[1].Value;
@@ -308,9 +306,10 @@ namespace IntegRedmineProject {
 					element.Diagrams.Refresh();
 					for (short i = 0; i < element.Diagrams.Count; i++) {
 						AttachmentData data = new AttachmentData();
-						// The temp path gets a .png extension. The file GetTempFileName created
-						// under its original name stays on disk.
-						data.TempPath = Path.ChangeExtension(Path.GetTempFileName(), "png");
+						// The temp path gets a .png extension; the file GetTempFileName created is removed.
+						string tempName = Path.GetTempFileName();
+						data.TempPath = Path.ChangeExtension(tempName, "png");
+						File.Delete(tempName);
 						data.ContentType = "image/png";
 						EA.Diagram diagram = (EA.Diagram)element.Diagrams.GetAt(i);
 						// A diagram tab that was not open before export is closed afterwards.
@@ -331,7 +330,9 @@ namespace IntegRedmineProject {
 				case "LinkedDocumentFile":
 					if (element.GetLinkedDocument().Length != 0) {
 						AttachmentData data = new AttachmentData();
-						data.TempPath = Path.ChangeExtension(Path.GetTempFileName(), "rtf");
+						string tempName = Path.GetTempFileName();
+						data.TempPath = Path.ChangeExtension(tempName, "rtf");
+						File.Delete(tempName);
 						data.ContentType = "application/rtf";
 						// If saving fails, FileName stays null but the item is still returned.
 						if (element.SaveLinkedDocument(data.TempPath)) {

@@ -190,7 +190,7 @@ namespace IntegRedmineProject {
 			/// always adds another.
 			/// </summary>
 			internal void Prepare(AttachmentData attachment) {
-				attachment.replaceExisting = rule.GetTargetName() != "Attachments";
+				attachment.replaceExisting = rule.GetTargetName() == "Attachments";
 			}
 		}
 	}

@@ -186,9 +186,9 @@ namespace IntegRedmineProject {
 		internal void WriteAttachment(AttachmentData data) {
 			Attachment attachment = null;
 			List<Attachment> attachments = issue.GetAttachments ();
-			// In replace mode a new attachment is always added. Otherwise an existing attachment
-			// with the same file name is reused.
-			if (!data.replaceExisting) {
+			// In replace mode an existing attachment with the same file name is reused. Otherwise a
+			// new attachment is always added.
+			if (data.replaceExisting) {
 				foreach (Attachment existing in attachments) {
 					if (existing.Filename.CompareTo (data.FileName) == 0) {
 						attachment = existing;

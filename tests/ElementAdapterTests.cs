@@ -28,6 +28,8 @@ namespace IntegRedmineProject {
 			Assert.Equal("<memo>", tv.Value);
 			Assert.Equal("new text", adapter.GetField("TaggedValue(Long)"));
 			Assert.Equal("1", adapter.GetField("TaggedValue(RedmineID)"));
+			adapter.ApplyField("TaggedValue(\"Long\")", "quoted");
+			Assert.Equal("quoted", adapter.GetField("TaggedValue(Long)"));
 
 			adapter.ApplyField("Notes", "a<b>&c");
 			Assert.Equal("a&lt;b&gt;&amp;c", adapter.element.Notes);

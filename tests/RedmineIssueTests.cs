@@ -53,6 +53,7 @@ namespace IntegRedmineProject {
 				AttachmentData data = new AttachmentData();
 				data.FileName = "note.txt";
 				data.ContentType = "text/plain";
+				data.replaceExisting = true;
 				data.TempPath = Path.GetTempFileName();
 				File.WriteAllText(data.TempPath, "version " + i);
 				issue.WriteAttachment(data);
