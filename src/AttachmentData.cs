@@ -5,7 +5,7 @@ namespace IntegRedmineProject {
 		internal string TempPath;
 		internal string ContentType;
 		/// <summary>
-		/// When false, WriteAttachment overwrites a same-named attachment instead of adding
+		/// When true, WriteAttachment overwrites a same-named attachment instead of adding
 		/// another.
 		/// </summary>
 		internal bool replaceExisting;
