@@ -8,7 +8,7 @@ namespace IntegRedmineProject {
 	/// formatting, and back.
 	/// </summary>
 	class DescriptionHtml {
-		internal static string FromF10(string notes) {
+		internal static string FromNotesHtml(string notes) {
 			if (notes == null) {
 				return "";
 			}
@@ -33,7 +33,7 @@ namespace IntegRedmineProject {
 		/// Escapes &amp; &lt; &gt; as ElementAdapter's Notes does, then turns the Textile marks and
 		/// list lines into the markup. Line ends become CRLF.
 		/// </summary>
-		internal static string ToF10(string textile) {
+		internal static string ToNotesHtml(string textile) {
 			if (textile == null) {
 				return "";
 			}

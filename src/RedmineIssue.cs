@@ -69,7 +69,7 @@ namespace IntegRedmineProject {
 					issue.FixedVersion = value;
 					return;
 				case "Description_HTML":
-					issue.Description = DescriptionHtml.FromF10(value);
+					issue.Description = DescriptionHtml.FromNotesHtml(value);
 					return;
 			}
 
@@ -126,7 +126,7 @@ namespace IntegRedmineProject {
 					}
 					return string.Join(",", relations.ToArray()) + ",";
 				case "Description_HTML":
-					return DescriptionHtml.ToF10(issue.Description);
+					return DescriptionHtml.ToNotesHtml(issue.Description);
 				case "TargetVersion":
 					strValue = issue.FixedVersion;
 					break;

@@ -53,9 +53,9 @@ namespace IntegRedmineProject {
 		public void DescriptionHtmlBothWays() {
 			string notes = "<b>Bold</b>, <i>it</i>, <u>under</u>, <font color=\"#ff0000\">red</font> &lt;a&gt; &amp; <a href=\"http://x.test/a_b\">link</a>\r\n<ul>\r\n<li>one <b>1</b></li>\r\n<li>two</li>\r\n</ul>\r\n<ol>\r\n<li>first</li>\r\n</ol>\r\nend";
 			string textile = "*Bold*, _it_, +under+, %{color:#ff0000}red% <a> & \"link\":http://x.test/a_b\n* one *1*\n* two\n# first\nend";
-			Assert.Equal(textile, DescriptionHtml.FromF10(notes));
-			Assert.Equal(notes, DescriptionHtml.ToF10(textile));
-			Assert.Equal("", DescriptionHtml.ToF10(null));
+			Assert.Equal(textile, DescriptionHtml.FromNotesHtml(notes));
+			Assert.Equal(notes, DescriptionHtml.ToNotesHtml(textile));
+			Assert.Equal("", DescriptionHtml.ToNotesHtml(null));
 		}
 	}
 }
