@@ -36,11 +36,11 @@ namespace IntegRedmineProject {
 				throw new Exception(Resource1.ERROR_INVALID_RULE_FORMAT);
 			}
 
-			string ses = m.Groups[1].Value.Trim();
-			string rel = m.Groups[2].Value;
-			string rds = m.Groups[3].Value.Trim();
+			string elementText = m.Groups[1].Value.Trim();
+			string arrow = m.Groups[2].Value;
+			string redmineText = m.Groups[3].Value.Trim();
 
-			switch (rel) {
+			switch (arrow) {
 				case "<->":
 					relType = LinkDirection.Both;
 					linkStyle = LinkStyle.Element;
@@ -89,7 +89,7 @@ namespace IntegRedmineProject {
 
 			// Names are stored unescaped and ToLine escapes them again, so a load and save round
 			// trip keeps the text stable.
-			elementName = System.Text.RegularExpressions.Regex.Unescape(ses);
+			elementName = Regex.Unescape(elementText);
 			if (elementName[0] == '"') {
 				elementNameType = QuoteMode.Quoted;
 				elementName = elementName.Trim('"');
@@ -115,7 +115,7 @@ namespace IntegRedmineProject {
 				elementType = FieldKind.Resource;
 			}
 
-			redmineName = System.Text.RegularExpressions.Regex.Unescape(rds);
+			redmineName = Regex.Unescape(redmineText);
 			if (redmineName[0] == '"') {
 				redmineNameType = QuoteMode.Quoted;
 				redmineName = redmineName.Trim('"');
@@ -142,9 +142,9 @@ namespace IntegRedmineProject {
 			if (ready) {
 				string s = "";
 				if (elementNameType == QuoteMode.Quoted) {
-					s += string.Format("\"{0}\"", System.Text.RegularExpressions.Regex.Escape(elementName));
+					s += string.Format("\"{0}\"", Regex.Escape(elementName));
 				} else {
-					s += System.Text.RegularExpressions.Regex.Escape(elementName);
+					s += Regex.Escape(elementName);
 				}
 
 				s += ",";
@@ -183,9 +183,9 @@ namespace IntegRedmineProject {
 
 				s += ",";
 				if (redmineNameType == QuoteMode.Quoted) {
-					s += string.Format("\"{0}\"", System.Text.RegularExpressions.Regex.Escape(redmineName));
+					s += string.Format("\"{0}\"", Regex.Escape(redmineName));
 				} else {
-					s += System.Text.RegularExpressions.Regex.Escape(redmineName);
+					s += Regex.Escape(redmineName);
 				}
 				return s;
             }
