@@ -18,9 +18,9 @@ namespace IntegRedmineProject {
 			List<string> ls = new List<string>();
 			ls.AddRange(lines);
 
-			Rules = ls.ConvertAll(new Converter<string, ConnectionRule>(delegate(string ss) {
+			Rules = ls.ConvertAll(delegate(string ss) {
 				return new ConnectionRule(ss);
-			}));
+			});
 			Rules.RemoveAll(delegate(ConnectionRule rule) {
 				return !rule.IsParsed();
 			});
@@ -45,7 +45,7 @@ namespace IntegRedmineProject {
 			LinkCriteria criteria = new LinkCriteria();
 			criteria.Directions = directions;
 			criteria.Styles = styles;
-			return Rules.FindIndex(new Predicate<ConnectionRule>(criteria.Matches)) >= 0;
+			return Rules.FindIndex(criteria.Matches) >= 0;
 		}
 
 		/// <summary>
@@ -134,14 +134,14 @@ namespace IntegRedmineProject {
 		/// each temp file after reading it.
 		/// </summary>
 		internal void PushAttachments(ElementAdapter element, RedmineIssue issue) {
-			List<ConnectionRule> matches = Rules.FindAll(new Predicate<ConnectionRule>(DelegateCache.Instance.IsAttachmentRule));
+			List<ConnectionRule> matches = Rules.FindAll(DelegateCache.Instance.IsAttachmentRule);
 			List<AttachmentData> attachments = new List<AttachmentData>();
 			foreach (ConnectionRule rule in matches) {
 				RuleHolder holder = new RuleHolder();
 				holder.rule = rule;
 				List<AttachmentData> attaches = element.GetAttachments(holder.rule.GetFieldName());
 				if (attaches != null) {
-					attaches.ForEach(new Action<AttachmentData>(holder.Prepare));
+					attaches.ForEach(holder.Prepare);
 					attachments.AddRange(attaches);
 				}
 			}
