@@ -306,7 +306,8 @@ namespace IntegRedmineProject {
 					element.Diagrams.Refresh();
 					for (short i = 0; i < element.Diagrams.Count; i++) {
 						AttachmentData data = new AttachmentData();
-						// The temp path gets a .png extension; the file GetTempFileName created is removed.
+						// The temp path gets a .png extension. The file GetTempFileName created under its
+						// original name is removed.
 						string tempName = Path.GetTempFileName();
 						data.TempPath = Path.ChangeExtension(tempName, "png");
 						File.Delete(tempName);
